@@ -205,24 +205,19 @@ namespace MobileDeviceManager
             UNKNOWN = 0xffff
         }
 
-        [StructLayout(LayoutKind.Explicit, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct CEOSVERSIONINFO
         {
-            [FieldOffset(0)]
             public uint dwOSVersionInfoSize;
-            [FieldOffset(4)]
             public uint dwMajorVersion;
-            [FieldOffset(8)]
             public uint dwMinorVersion;
-            [FieldOffset(12)]
             public uint dwBuildNumber;
-            [FieldOffset(16)]
             public uint dwPlatformId;
             /// <summary>
-            /// Offset 20 follows the five uint fields above; 128 characters is the size of the
-            /// service pack string buffer.
+            /// Follows the five uint fields above, at native offset 20; 128 characters is the size
+            /// of the service pack string buffer.
             /// </summary>
-            [FieldOffset(20), MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
             public string szCSDVersion;
         }
 
