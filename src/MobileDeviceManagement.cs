@@ -97,28 +97,21 @@ namespace MobileDeviceManager
         //File Management:
         #region File Management
 
-        [StructLayout(LayoutKind.Explicit, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct CE_FIND_DATA
         {
-            [FieldOffset(0)]
             public uint dwFileAttributes;
-            [FieldOffset(4)]
             public System.Runtime.InteropServices.ComTypes.FILETIME ftCreationTime;
-            [FieldOffset(12)]
             public System.Runtime.InteropServices.ComTypes.FILETIME ftLastAccessTime;
-            [FieldOffset(20)]
             public System.Runtime.InteropServices.ComTypes.FILETIME ftLastWriteTime;
-            [FieldOffset(28)]
             public uint nFileSizeHigh;
-            [FieldOffset(32)]
             public uint nFileSizeLow;
-            [FieldOffset(36)]
             public uint dwOID;
             /// <summary>
-            /// Offset 40 follows the eight 4-byte fields above; 260 characters is the MAX_PATH
+            /// Native offset 40 follows the ten 4-byte words above; 260 characters is the MAX_PATH
             /// buffer length for the name.
             /// </summary>
-            [FieldOffset(40), MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
             public string Name;
         }
 
