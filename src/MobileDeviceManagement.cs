@@ -25,8 +25,8 @@ namespace MobileDeviceManager
             public int cbsize;
             public IntPtr heRapiInit;
             /// <summary>
-            /// Zero means the connection succeeded; Connect checks only this field and never waits
-            /// on heRapiInit.
+            /// Zero means the connection succeeded; it is set only once heRapiInit is signaled, so
+            /// Connect waits on that first.
             /// </summary>
             public uint hrRapiInit;
         }
@@ -91,6 +91,11 @@ namespace MobileDeviceManager
 
         [DllImport("rapi.dll")]
         static extern Int32 CeRapiUninit();
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern UInt32 WaitForSingleObject(IntPtr hHandle, Int32 dwMilliseconds);
+
+        const UInt32 WAIT_OBJECT_0 = 0;
 
         #endregion
 
@@ -295,8 +300,9 @@ namespace MobileDeviceManager
         }
 
         /// <summary>
-        /// timeout is never read; the result depends only on hrRapiInit. Connected is reset at the
-        /// start, so a failed call leaves the object disconnected.
+        /// Waits up to timeout milliseconds for the init to complete, then reads hrRapiInit; an init
+        /// that fails or times out is undone. Connected is reset at the start, so a failed call
+        /// leaves the object disconnected.
         /// </summary>
         public MY_BOOLEAN Connect(int timeout)
         {
@@ -307,12 +313,13 @@ namespace MobileDeviceManager
                 RAPIINIT rapiInit = new RAPIINIT();
                 rapiInit.cbsize = Marshal.SizeOf(rapiInit);
                 CeRapiInitEx(ref rapiInit);
-                if (rapiInit.hrRapiInit == 0)
+                if (WaitForSingleObject(rapiInit.heRapiInit, timeout) == WAIT_OBJECT_0 && rapiInit.hrRapiInit == 0)
                 {
                     connected = true;
                 }
                 else
                 {
+                    CeRapiUninit();
                     connected = false;
                 }
                 

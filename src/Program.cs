@@ -27,6 +27,12 @@ namespace MobileDeviceManager
             NO = (int)MobileDeviceManagement.MY_BOOLEAN.NO
         }
 
+        /// <summary>
+        /// Milliseconds each operation waits for the RAPI init to complete before it reports
+        /// "not connected".
+        /// </summary>
+        const int CONNECT_TIMEOUT = 5000;
+
         static OPERATIONS operation;
         static void Main(string[] args)
         {
@@ -79,7 +85,7 @@ namespace MobileDeviceManager
             MobileDeviceManagement MDm = new MobileDeviceManagement();
             // Exit ends the process, so the Exit after the switch is only reached if the result
             // matches none of the cases.
-            switch (MDm.Connect(0))
+            switch (MDm.Connect(CONNECT_TIMEOUT))
             {
                 case MobileDeviceManagement.MY_BOOLEAN.ERROR:
                     Exit(EXIT_CODES.ERROR, MDm.LastError);
@@ -101,7 +107,7 @@ namespace MobileDeviceManager
             EXIT_CODES exitCode = EXIT_CODES.ERROR;
             string message = "";
             MobileDeviceManagement MDm = new MobileDeviceManagement();
-            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(0);
+            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(CONNECT_TIMEOUT);
             switch (connected)
             {
                 // Exit stops the process here, so no disconnect runs when Connect fails, which
@@ -141,7 +147,7 @@ namespace MobileDeviceManager
             string message = "";
 
             MobileDeviceManagement MDm = new MobileDeviceManagement();
-            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(0);
+            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(CONNECT_TIMEOUT);
 
             switch (connected)
             {
@@ -178,7 +184,7 @@ namespace MobileDeviceManager
             string message = "";
 
             MobileDeviceManagement MDm = new MobileDeviceManagement();
-            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(0);
+            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(CONNECT_TIMEOUT);
 
             switch (connected)
             {
@@ -212,7 +218,7 @@ namespace MobileDeviceManager
             EXIT_CODES exitCode = EXIT_CODES.ERROR;
             string message = "";
             MobileDeviceManagement MDm = new MobileDeviceManagement();
-            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(0);
+            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(CONNECT_TIMEOUT);
 
             switch (connected)
             {
@@ -246,7 +252,7 @@ namespace MobileDeviceManager
             EXIT_CODES exitCode = EXIT_CODES.ERROR;
             string message = "";
             MobileDeviceManagement MDm = new MobileDeviceManagement();
-            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(0);
+            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(CONNECT_TIMEOUT);
 
             switch (connected)
             {
@@ -281,7 +287,7 @@ namespace MobileDeviceManager
             string message = "";
 
             MobileDeviceManagement MDm = new MobileDeviceManagement();
-            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(0);
+            MobileDeviceManagement.MY_BOOLEAN connected = MDm.Connect(CONNECT_TIMEOUT);
 
             switch (connected)
             {

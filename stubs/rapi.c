@@ -1,10 +1,12 @@
 /*
  * Stand-in for ActiveSync's Remote API (rapi.dll) with the Windows CE device behind it, and for
- * Kernel32's FormatMessage and LocalFree. It is not the real thing: it only lets the program's own
- * code run on this machine. Built into librapi.so, which Mono loads for DllImport("rapi.dll").
+ * Kernel32's WaitForSingleObject, FormatMessage and LocalFree. It is not the real thing: it only
+ * lets the program's own code run on this machine. Built into librapi.so, which Mono loads for
+ * DllImport("rapi.dll").
  *
  * RAPI_DEVICE_ROOT      folder that plays the device's file system (\Temp\a.txt is ROOT/Temp/a.txt);
- *                       the device is connected while it names an existing folder
+ *                       the device is connected while it names an existing folder; without
+ *                       one, an init stays pending and waits on it time out
  * RAPI_DEVICE_VERSION   the device's OS major version
  * RAPI_DEVICE_PROCESSOR the device's processor architecture (0 Intel, 1 MIPS, 4 SHx, 5 ARM);
  *                       unset means unknown (0xFFFF)
@@ -18,6 +20,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <time.h>
 #include <unistd.h>
 
 typedef uint16_t WCHAR; /* CharSet.Unicode strings arrive as UTF-16 */
@@ -84,6 +87,7 @@ typedef struct
 
 static int connected;
 static int32_t lastError;
+static int initEvent; /* its address is the init's event handle, signaled while connected */
 
 /* Windows error code for errno: 2 file not found, 3 path not found, 5 access denied, 80 file
    exists (183 already exists for folders). */
@@ -148,8 +152,9 @@ void CeRapiInitEx(RAPIINIT *init)
     const char *root = getenv("RAPI_DEVICE_ROOT");
     struct stat info;
     connected = root != NULL && stat(root, &info) == 0 && S_ISDIR(info.st_mode);
-    init->heRapiInit = NULL;
-    init->hrRapiInit = connected ? 0 : RAPI_FAILURE;
+    init->heRapiInit = &initEvent;
+    if (connected)
+        init->hrRapiInit = 0; /* completes at once; else hrRapiInit is left as it was */
 }
 
 int32_t CeRapiUninit(void)
@@ -335,6 +340,19 @@ void CeGetSystemInfo(SYSTEM_INFO *systemInfo)
     systemInfo->wProcessorArchitecture = processor ? (uint16_t)atoi(processor) : 0xFFFF;
     systemInfo->dwPageSize = 4096;
     systemInfo->dwNumberOfProcessors = 1;
+}
+
+/* Kernel32: only the init's event is ever signaled; other waits last the whole timeout, and
+   INFINITE (-1) lasts for good. Returns WAIT_OBJECT_0 or WAIT_TIMEOUT. */
+uint32_t WaitForSingleObject(void *handle, int32_t milliseconds)
+{
+    struct timespec time = { milliseconds / 1000, (milliseconds % 1000) * 1000000L };
+    if (handle == &initEvent && connected)
+        return 0;
+    while (milliseconds < 0)
+        pause();
+    nanosleep(&time, NULL);
+    return 0x102;
 }
 
 /* Kernel32: the texts of the codes this stand-in reports, in Windows' wording. */
