@@ -400,7 +400,7 @@ namespace MobileDeviceManager
                     return false;
                 }
 
-                using (BinaryReader reader = new BinaryReader(System.IO.File.Open(sourceFile, System.IO.FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(System.IO.File.Open(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
                 {
                     Int32 numberOfbytesToRead = 0;
                     Int32 numberOfbytesRead = 0;

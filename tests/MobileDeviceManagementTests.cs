@@ -34,7 +34,9 @@ namespace MobileDeviceManager.Tests
             Directory.CreateDirectory(Path.Combine(device, "Temp"));
             manager.Connect(0);
 
-            Assert.True(manager.SendFile(source, "\\Temp", true), manager.LastError);
+            // Another program has the source open for reading.
+            using (new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(manager.SendFile(source, "\\Temp", true), manager.LastError);
             Assert.Equal("content", File.ReadAllText(Path.Combine(device, "Temp", "a.txt")));
 
             Assert.False(manager.SendFileAndRename(source, "\\Temp\\a.txt", false));
