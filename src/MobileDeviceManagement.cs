@@ -178,6 +178,9 @@ namespace MobileDeviceManager
         [DllImport("rapi.dll", CharSet = CharSet.Unicode)]
         public static extern Int32 CeDeleteFile(String lpPathName);
 
+        [DllImport("rapi.dll")]
+        static extern Boolean CeFindClose(Int32 hFindFile);
+
         /// <summary>
         /// Chunk size for both copy directions: a 25,000-byte file takes three writes of 10,240,
         /// 10,240 and 4,520 bytes.
@@ -456,7 +459,7 @@ namespace MobileDeviceManager
         }
         public bool GetFileAndRename(string sourceFile, string targetFile)
         {
-            int hFile;
+            int hFile = (int)INVALID_HANDLE_VALUE;
             try
             {
                 if (!connected)
@@ -514,6 +517,7 @@ namespace MobileDeviceManager
                         status2 = CeReadFile(hFile, buffer, buffer.Length, out numberOfbytesRead, 0);
                         if (status2 == 0)
                         {
+                            writer.Close();
                             File.Delete(targetFile);
                             lastError = "Error reading from file.\r\n" + GetLastError(false);
                             CeCloseHandle(hFile);
@@ -537,7 +541,10 @@ namespace MobileDeviceManager
             catch (Exception ex)
             {
                 // Also runs when the exception came before the target was created; File.Delete
-                // does not throw for a missing file.
+                // does not throw for a missing file. hFile is still -1 if CeCreateFile was not
+                // reached.
+                if (hFile != INVALID_HANDLE_VALUE)
+                    CeCloseHandle(hFile);
                 File.Delete(targetFile);
                 lastError = ex.ToString();
                 return false;
@@ -585,7 +592,8 @@ namespace MobileDeviceManager
 
                     // An existing plain file with the folder's name also passes this check, and
                     // creation is then skipped.
-                    if (CeFindFirstFile(currDir, ref ceFindData) == INVALID_HANDLE_VALUE)
+                    Int32 hFind = CeFindFirstFile(currDir, ref ceFindData);
+                    if (hFind == INVALID_HANDLE_VALUE)
                     {
                         // A find failure with no RAPI-level error is taken to mean "not found", so
                         // only in that case is the folder created.
@@ -601,6 +609,8 @@ namespace MobileDeviceManager
                             return false;
                         }
                     }
+                    else
+                        CeFindClose(hFind);
                     
 
                 }
@@ -620,9 +630,10 @@ namespace MobileDeviceManager
             {
                 CE_FIND_DATA ceFindData = new CE_FIND_DATA();
 
-                // The find handle returned here is not closed.
-                if (CeFindFirstFile(file, ref ceFindData) != INVALID_HANDLE_VALUE)
+                Int32 hFind = CeFindFirstFile(file, ref ceFindData);
+                if (hFind != INVALID_HANDLE_VALUE)
                 {
+                    CeFindClose(hFind);
                     return MY_BOOLEAN.YES;
                 }
                 else
@@ -699,6 +710,10 @@ namespace MobileDeviceManager
                     lastError = GetLastError(false);
                     return false;
                 }
+                // The program runs on; only this side's handles to it are closed. They are 32-bit
+                // device handles, so the cast keeps the low half.
+                CeCloseHandle((Int32)pi.hProcess.ToInt64());
+                CeCloseHandle((Int32)pi.hThread.ToInt64());
 
             }
             catch(Exception ex)
@@ -716,6 +731,7 @@ namespace MobileDeviceManager
             // exactly one uninit.
             if (connected)
                 CeRapiUninit();
+            connected = false;
         }
 
         /// <summary>

@@ -20,13 +20,14 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <sys/syscall.h>
 #include <time.h>
 #include <unistd.h>
 
 typedef uint16_t WCHAR; /* CharSet.Unicode strings arrive as UTF-16 */
 
 #define RAPI_FAILURE ((int32_t)0x80004005) /* E_FAIL */
-#define FIND_HANDLE 0x10000                /* find handles are never closed by the caller */
+#define FIND_HANDLE 0x10000                /* the one find handle; it holds nothing open */
 #define FILE_ATTRIBUTE_DIRECTORY 0x10
 #define FILE_ATTRIBUTE_NORMAL 0x80
 #define GENERIC_READ 0x80000000u
@@ -201,6 +202,11 @@ int32_t CeFindFirstFile(const WCHAR *fileName, CE_FIND_DATA *data)
     return FIND_HANDLE;
 }
 
+int32_t CeFindClose(int32_t findFile)
+{
+    return connected && findFile == FIND_HANDLE;
+}
+
 int32_t CeCreateFile(const WCHAR *fileName, uint32_t desiredAccess, int32_t shareMode,
                      int32_t securityAttributes, int32_t creationDisposition,
                      int32_t flagsAndAttributes, int32_t templateFile)
@@ -314,6 +320,9 @@ int32_t CeCreateProcess(const WCHAR *imageName, const WCHAR *commandLine, void *
         errno = error;
         return fail(0);
     }
+    /* the process and thread handles are pidfds, which CeCloseHandle closes */
+    processInformation->hProcess = (void *)(intptr_t)syscall(SYS_pidfd_open, pid, 0);
+    processInformation->hThread = (void *)(intptr_t)syscall(SYS_pidfd_open, pid, 0);
     processInformation->dwProcessId = pid;
     return 1;
 }
