@@ -46,7 +46,7 @@ namespace MobileDeviceManager
                 // A non-numeric first argument throws and prints ERROR. An unknown number matches
                 // no case, and the program then ends with no output.
                 operation = (OPERATIONS)int.Parse(args[0]);
-                switch ((OPERATIONS)int.Parse(args[0]))
+                switch (operation)
                 {
                     case OPERATIONS.CONNECT:
                         Connect();
