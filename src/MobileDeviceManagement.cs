@@ -777,7 +777,6 @@ namespace MobileDeviceManager
                 // Return the error
                 if (0 == dwChars)
                 {
-                    int le = Marshal.GetLastWin32Error();
                     // Return empty string
                     return "";
                 }
