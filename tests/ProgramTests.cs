@@ -71,7 +71,12 @@ namespace MobileDeviceManager.Tests
         [Fact]
         public void DeviceInfoPrintsTypeVersionAndProcessor()
         {
-            Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Windows CE Services", "DeviceType", "PocketPC");
+            // Mono saves registry changes lazily; Flush writes them before the program reads them.
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows CE Services"))
+            {
+                key.SetValue("DeviceType", "PocketPC");
+                key.Flush();
+            }
 
             Assert.Equal("0\r\nPocketPC\r\n5\r\n5", RunOn(device, "5", "2"));
             Assert.Equal("0\r\nPocketPC\r\n5\r\n65535", Run("2"));
